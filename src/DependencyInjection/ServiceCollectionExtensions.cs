@@ -20,7 +20,7 @@ namespace BELDEREN.Database.SQLServer.DependencyInjection
 
             return new SQLServerConfiguration
             {
-                ConnectionString = sqlConnection!,
+                ConnectionString = sqlConnection,
                 MigrationAssembly = settings.MigrationAssembly,
                 Environment = Enum.Parse<Environment>(settings.Environment),
                 CompatibilityLevel = settings.CompatibilityLevel,

@@ -1,4 +1,3 @@
-using AppEngine.Enums;
 using EntityFramework.Exceptions.SqlServer;
 using BELDEREN.Database.SQLServer.Configurations;
 using BELDEREN.Database.SQLServer.Settings;
